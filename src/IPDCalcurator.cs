@@ -3,7 +3,6 @@ using System.Collections;
 using System;
 using System.Runtime.InteropServices;
 using OpenCvSharp;
-using OpenCvSharp.Blob;
 
 public class IPDCalcurator : MonoBehaviour
 {
