@@ -53,11 +53,11 @@ class CvUnityTexture
 
 	/// <summary>
 	/// Copies the pixels OpenCV drew into the texture and uploads them; call after each frame's
-	/// drawing.
+	/// drawing. OpenCV's blue, green, red order is turned into Color32's red, green, blue.
 	/// </summary>
 	public void Apply()
 	{
-		unityTexture.SetPixels32(unityTexturePixels);
+		unityTexture.SetPixels32(Array.ConvertAll(unityTexturePixels, p => new Color32(p.b, p.g, p.r, p.a)));
 		unityTexture.Apply ();
 	}
 }
