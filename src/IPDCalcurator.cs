@@ -146,14 +146,15 @@ public class IPDCalcurator : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Pairs every left candidate with every right candidate and keeps pairs whose rectified rows
-	/// agree, giving points with x, y and depth in camera units.
+	/// Pairs every left candidate with the farthest right candidate in front whose rectified row
+	/// agrees, giving points with x, y and depth in camera units.
 	/// </summary>
 	ArrayList matchEyes(ArrayList lefteyes, ArrayList righteyes)
 	{
 		ArrayList retEyes = new ArrayList();
 		foreach(Vector2 leye in lefteyes) {
 			Leap.Vector leapleye = listener.leftImage.Rectify(new Leap.Vector(leye.x, leye.y, 0));
+			Vector3 match = new Vector3(0, 0, 0);
 			foreach(Vector2 reye in righteyes) {
 				Leap.Vector leapreye = listener.rightImage.Rectify (new Leap.Vector(reye.x, reye.y, 0));
 				float dx = leapleye.x - leapreye.x;
@@ -164,16 +165,18 @@ public class IPDCalcurator : MonoBehaviour
 					distance = (cameraOffset * 2) / dx;
 					dx = leapleye.y * distance - leapreye.y * distance;
 					// Pairs whose scaled vertical positions differ by 0.5 or more are treated as
-					// different features.
-					if (Mathf.Abs(dx) < 0.5f) {
+					// different features; of those in front, the smallest disparity is the left
+					// eye's own match, a larger one pairs it with the other eye.
+					if (Mathf.Abs(dx) < 0.5f && distance > match.z) {
 						// x and y are the midpoint of the left and right projections scaled by
 						// depth.
 						float x = (leapreye.x * distance - leapleye.x * distance) / 2 + leapleye.x * distance;
 						float y = (leapreye.y * distance - leapleye.y * distance) / 2 + leapleye.y * distance;
-						retEyes.Add(new Vector3(x, y, distance));
+						match = new Vector3(x, y, distance);
 					}
 				}
 			}
+			if (match.z > 0f) retEyes.Add(match);
 		}
 		return retEyes;
 	}

@@ -59,19 +59,20 @@ public class IPDTests : IDisposable
 		Assert.Equal("[I] : IPD mode\n[D] : Debug mode\n", console.ToString());
 	}
 
-	// Otsu's threshold finds its own level: a thresholdValue of 0 would lose the pupils.
-	[Theory, InlineData(false, 80), InlineData(true, 0)]
-	public void IPDModeMeasuresTheEyesAndMarksThem(bool otsu, int threshold)
+	// Otsu's threshold finds its own level: a thresholdValue of 0 would lose the pupils. Level eyes
+	// match each other's images on their row too.
+	[Theory, InlineData(false, 80, 32.5f, 10 / 3f), InlineData(true, 0, 32.5f, 10 / 3f), InlineData(false, 80, 31f, 0f)]
+	public void IPDModeMeasuresTheEyesAndMarksThem(bool otsu, int threshold, float x, float y)
 	{
-		Pupils(eyes);
+		Pupils(new[] { -x, 0, 100, x, y, 100 });
 		calcurator.isThresholdOtsu = otsu;
 		calcurator.thresholdValue = threshold;
 		Frame("i");
 		Assert.True(displayCamera.activeSelf && displayPlane.activeSelf);
-		double ipd = Math.Sqrt(65 * 65 + 10 / 3.0 * 10 / 3.0);
+		double ipd = Math.Sqrt(4 * x * x + y * y);
 		Assert.InRange(calcurator.currentIPD, ipd - 2, ipd + 2);
 		Assert.Equal(new Color32(200, 200, 200, 255), Shown(120, 80));
-		Assert.Equal(new Color32(255, 0, 0, 0), Shown(181 + 3, 121));
+		Assert.Equal(new Color32(255, 0, 0, 0), Shown(155, 120 - 3));
 	}
 
 	[Fact]
