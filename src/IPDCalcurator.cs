@@ -210,6 +210,7 @@ public class IPDCalcurator : MonoBehaviour
 
 		CvFont font = new CvFont(FontFace.HersheySimplex, 0.5, 0.5);
 
+		lock (listener)
 		if (null != listener.leftImage && null != listener.rightImage) {
 
 			ArrayList lefteyes = findEyesFromLeapImage(listener.leftImage, leapImage.cvImage);

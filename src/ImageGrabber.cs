@@ -23,11 +23,14 @@ class ImageGrabber : Leap.Listener
 
 	public override void OnFrame (Leap.Controller controller)
 	{
-		// The listener callback fills these fields; UpdateFrame reads them on Unity's thread.
+		// The listener callback fills these fields; UpdateFrame reads them on Unity's thread,
+		// holding the same lock so both come from one frame.
 		Leap.Frame frame = controller.Frame ();
 
 		// Index 0 is used as the left camera and index 1 as the right.
-		leftImage = frame.Images [0];
-		rightImage = frame.Images [1];
+		lock (this) {
+			leftImage = frame.Images [0];
+			rightImage = frame.Images [1];
+		}
 	}
 }
