@@ -79,8 +79,8 @@ public class IPDCalcurator : MonoBehaviour
 		
 		// Ratios map processing coordinates back to sensor pixels, e.g. a 640-wide image with
 		// processWidth 320 gives 2.
-		processHratio = (float)imageWidth / (float)processWidth;
-		processVratio = (float)imageHeight / (float)processHeight;
+		processHratio = (float)imageWidth / processWidth;
+		processVratio = (float)imageHeight / processHeight;
 
 		IplImage orgImg = new IplImage(
 			Cv.Size(imageWidth, imageHeight),
@@ -88,9 +88,8 @@ public class IPDCalcurator : MonoBehaviour
 			1
 		);
 		
-		byte[] data = leapImage.Data;
 		// Copies width*height bytes, one byte per pixel, matching the single-channel 8-bit image.
-		System.Runtime.InteropServices.Marshal.Copy(data, 0, orgImg.ImageData, imageWidth * imageHeight);
+		Marshal.Copy(leapImage.Data, 0, orgImg.ImageData, imageWidth * imageHeight);
 
 		IplImage detectImg = new IplImage(
 			Cv.Size(processWidth, processHeight),
@@ -131,7 +130,7 @@ public class IPDCalcurator : MonoBehaviour
 						// Binary moments are used, so the centroid is the hole's geometric centre
 						// in processing pixels.
 						CvPoint2D32f centroid = new CvPoint2D32f(moments2.M10 / moments2.M00, moments2.M01 / moments2.M00);
-						if(drawImg != null && debugImage) Cv.DrawCircle(drawImg, new CvPoint2D32f(centroid.X, centroid.Y), 2, CvColor.Blue, 2);
+						if(drawImg != null && debugImage) Cv.DrawCircle(drawImg, centroid, 2, CvColor.Blue, 2);
 						Vector2 eyes = new Vector2(centroid.X * processHratio, centroid.Y * processVratio);
 						retEyes.Add(eyes);
 					}
