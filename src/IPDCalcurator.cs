@@ -117,22 +117,22 @@ public class IPDCalcurator : MonoBehaviour
 		// Walks the top-level contours; only large regions above outerAreaSize are searched for
 		// holes inside them.
 		for(CvSeq<CvPoint> n = contours; n != null; n = n.HNext) {
-			float area1 = Mathf.Abs((float)Cv.ContourArea(n));
+			float outerArea = Mathf.Abs((float)Cv.ContourArea(n));
 
-			if (area1 > outerAreaSize) {
+			if (outerArea > outerAreaSize) {
 				// VNext gives the first contour nested inside n, and HNext walks its siblings, so
 				// only small holes inside a large region count as eyes.
 				for (CvSeq<CvPoint> c = n.VNext; c != null; c = c.HNext) {
-					float area2 = Mathf.Abs((float)Cv.ContourArea(c));
-					if(area2 > innerAreaMinSize && area2 < innerAreaMaxSize) {
-						CvMoments moments2;
-						Cv.Moments(c, out moments2, true);
+					float innerArea = Mathf.Abs((float)Cv.ContourArea(c));
+					if(innerArea > innerAreaMinSize && innerArea < innerAreaMaxSize) {
+						CvMoments moments;
+						Cv.Moments(c, out moments, true);
 						// Binary moments are used, so the centroid is the hole's geometric centre
 						// in processing pixels.
-						CvPoint2D32f centroid = new CvPoint2D32f(moments2.M10 / moments2.M00, moments2.M01 / moments2.M00);
+						CvPoint2D32f centroid = new CvPoint2D32f(moments.M10 / moments.M00, moments.M01 / moments.M00);
 						if(drawImg != null && debugImage) Cv.DrawCircle(drawImg, centroid, 2, CvColor.Blue, 2);
-						Vector2 eyes = new Vector2(centroid.X * processHratio, centroid.Y * processVratio);
-						retEyes.Add(eyes);
+						Vector2 eye = new Vector2(centroid.X * processHratio, centroid.Y * processVratio);
+						retEyes.Add(eye);
 					}
 				}
 			}
