@@ -162,11 +162,11 @@ public class IPDCalcurator : MonoBehaviour
 					// Depth comes from disparity: baseline is twice cameraOffset, so with offset
 					// 20 and dx 0.4 the distance is 100.
 					distance = (cameraOffset * 2) / dx;
-					dx = leapleye.y * distance - leapreye.y * distance;
+					float dy = leapleye.y * distance - leapreye.y * distance;
 					// Pairs whose scaled vertical positions differ by 0.5 or more are treated as
 					// different features; of those in front, the smallest disparity is the left
 					// eye's own match, a larger one pairs it with the other eye.
-					if (Mathf.Abs(dx) < 0.5f && distance > match.z) {
+					if (Mathf.Abs(dy) < 0.5f && distance > match.z) {
 						// x and y are the midpoint of the left and right projections scaled by
 						// depth.
 						float x = (leapreye.x * distance - leapleye.x * distance) / 2 + leapleye.x * distance;
