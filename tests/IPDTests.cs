@@ -1,5 +1,6 @@
-// The four jobs through src/, joined as the start joins it, on stereo pairs made here. LEAP_IMAGES
-// and the console are one for the whole process, so all the tests stay in this class.
+// The key help, IPD mode, debug view and setting of the IPD through src/, joined as the start
+// joins it, on stereo pairs made here. LEAP_IMAGES and the console are one for the whole process,
+// so all the tests stay in this class.
 using System;
 using System.IO;
 using System.Linq;
