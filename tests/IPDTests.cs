@@ -1,4 +1,4 @@
-// The key help, IPD mode, debug view and setting of the IPD through src/, joined as the start
+// The key help, IPD mode, debug view and setting of the IPD through src/, joined as example/
 // joins it, on stereo pairs made here. LEAP_IMAGES and the console are one for the whole process,
 // so all the tests stay in this class.
 using System;
