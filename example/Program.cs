@@ -1,4 +1,4 @@
-// Runs the scripts: plays the engine's part for the scripts in src/ and no more. It builds the scene,
+// Plays the engine's part for the scripts in src/ and no more: it builds the scene,
 // sends Start, then runs one frame per line of standard input, the line's letters being the keys
 // pressed in that frame; after each frame that shows the display plane, it writes the plane's
 // texture to the PPM file named by the first argument, if any. At the end of input: OnDestroy.
